@@ -6,6 +6,8 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
+[assembly: MelonInfo(typeof(PerformanceBoost.BoostCore), "Performance Boost", "1.0.0", "")]
+
 namespace PerformanceBoost
 {
     /// <summary>
