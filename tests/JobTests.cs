@@ -23,7 +23,8 @@ public sealed class JobTests : IDisposable
 
     public JobTests()
     {
-        if (File.Exists(MelonPreferences.Path)) File.Delete(MelonPreferences.Path);
+        Directory.CreateDirectory(Path.GetDirectoryName(MelonPreferences.Path));
+        File.Delete(MelonPreferences.Path);
         Console.SetOut(_log);
     }
 
