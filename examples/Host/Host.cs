@@ -84,10 +84,10 @@ public static class Host
     {
         var a = (UniversalRenderPipelineAsset)GraphicsSettings.currentRenderPipeline;
         var v = UnityEngine.Object.FindObjectOfType<Volume>();
-        var c = v?.sharedProfile.components;
+        var wb = v?.sharedProfile.components.OfType<WhiteBalance>().First();
+        var ca = v?.sharedProfile.components.OfType<ColorAdjustments>().First();
         var grade = v is { enabled: true }
-            ? $"weight {v.weight}, temperature {c.OfType<WhiteBalance>().First().temperature.value:0.##}, " +
-              $"saturation {c.OfType<ColorAdjustments>().First().saturation.value:0.##}, contrast {c.OfType<ColorAdjustments>().First().contrast.value:0.##}"
+            ? $"weight {v.weight}, temperature {wb.temperature.value:0.##}, saturation {ca.saturation.value:0.##}, contrast {ca.contrast.value:0.##}"
             : "off";
         return $"  pipeline: shadows {a.shadowDistance} in {a.shadowCascadeCount} cascades, scale {a.renderScale}, " +
                $"{a.upscalingFilter} sharpening {(a.fsrOverrideSharpness ? a.fsrSharpness : "off")}, " +
