@@ -29,7 +29,7 @@ namespace PerformanceBoost
             var now = Read(a);
             if (_orig == null || a.Pointer != _asset)
             {
-                if (_assetObj != null && _orig != null) WriteAsset(_assetObj, _orig);
+                if (_assetObj != null) WriteAsset(_assetObj, _orig);
                 _orig = now;
                 _asset = a.Pointer;
                 _assetObj = a;
