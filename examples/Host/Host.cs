@@ -32,7 +32,7 @@ public static class Host
     /// Loads the main scene with the game's low settings, a main camera and the clock at noon, starts
     /// the mod (after Fortify Your Base, when asked) and spawns three gang members with LOD size 2.
     /// </summary>
-    public static MelonMod Start(bool withFortify = false)
+    public static void Start(bool withFortify = false)
     {
         SceneManager.LoadScene("Main");
         GraphicsSettings.currentRenderPipeline = new UniversalRenderPipelineAsset
@@ -53,7 +53,6 @@ public static class Host
             body.transform.SetParent(go.transform);
             go.AddComponent<GangMember>().Spawn(new Vector3(i * 4f, 0f, 30f));
         }
-        return mod;
     }
 
     /// <summary>Runs frames of OnUpdate and OnGUI for every melon, the key down in the first.</summary>
