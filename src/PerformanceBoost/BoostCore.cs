@@ -175,7 +175,7 @@ namespace PerformanceBoost
         private static bool   _warned;
 
         // Colour grade control points: {minute, temperature, saturation, contrast}.
-        private static readonly float[,] Keys =
+        private static readonly float[,] GradeKeys =
         {
             {    0,  -10,  -6,   4 }, // midnight
             {  270,  -10,  -6,   4 }, // 4:30
@@ -440,12 +440,12 @@ namespace PerformanceBoost
 
             float m = GameMinute();
             int i = 0;
-            while (i < Keys.GetLength(0) - 2 && m > Keys[i + 1, 0]) i++;
-            float f = Mathf.InverseLerp(Keys[i, 0], Keys[i + 1, 0], m);
+            while (i < GradeKeys.GetLength(0) - 2 && m > GradeKeys[i + 1, 0]) i++;
+            float f = Mathf.InverseLerp(GradeKeys[i, 0], GradeKeys[i + 1, 0], m);
 
-            _wb.temperature.value = Mathf.Lerp(Keys[i, 1], Keys[i + 1, 1], f);
-            _ca.saturation.value  = Mathf.Lerp(Keys[i, 2], Keys[i + 1, 2], f);
-            _ca.contrast.value    = Mathf.Lerp(Keys[i, 3], Keys[i + 1, 3], f);
+            _wb.temperature.value = Mathf.Lerp(GradeKeys[i, 1], GradeKeys[i + 1, 1], f);
+            _ca.saturation.value  = Mathf.Lerp(GradeKeys[i, 2], GradeKeys[i + 1, 2], f);
+            _ca.contrast.value    = Mathf.Lerp(GradeKeys[i, 3], GradeKeys[i + 1, 3], f);
             _vol.weight           = weight;
             if (!_vol.enabled) _vol.enabled = true;
         }
