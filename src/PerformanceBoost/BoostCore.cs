@@ -20,7 +20,7 @@ namespace PerformanceBoost
 
         private static MelonPreferences_Entry<string> _presetKey;
         private static MelonPreferences_Entry<string> _fpsKey;
-        private static MelonPreferences_Entry<bool>   _people;
+        private static MelonPreferences_Entry<bool>   _keepPeople;
         private static KeyCode _cycle     = KeyCode.F9;
         private static KeyCode _fpsToggle = KeyCode.F10;
         private static bool   _ok;
@@ -44,7 +44,7 @@ namespace PerformanceBoost
                 _fpsKey = cat.CreateEntry("FpsKey", "F10",
                     "FPS counter key",
                     "Shows or hides the FPS counter.");
-                _people = cat.CreateEntry("KeepPeopleDrawn", true,
+                _keepPeople = cat.CreateEntry("KeepPeopleDrawn", true,
                     "Keep people drawn",
                     "Gang members stay drawn at a normal distance on low settings instead of going invisible.");
                 // The key names are read only here, so a changed key takes effect on the next
@@ -99,7 +99,7 @@ namespace PerformanceBoost
                     Toast(Gfx.FpsOn ? "FPS counter on" : "FPS counter off");
                 }
                 // A missing preference counts as on.
-                if (FortifyApi.InGame && (_people?.Value ?? true))
+                if (FortifyApi.InGame && (_keepPeople?.Value ?? true))
                     People.Update();
             }
             catch (Exception e)
